@@ -6,7 +6,31 @@ public enum AuthMode
     LocalDebug
 }
 
-public sealed record AuthSession(string CharacterName, string Token, DateTime ExpiresAt);
+public sealed record AuthSession(string CharacterName, string Token, DateTime ExpiresAt)
+{
+    /// <summary>令牌（JWT）载荷中的角色 ID；令牌不是 JWT 或缺少该声明时为 null。</summary>
+    public long? CharacterId => ReadClaim("characterId");
+
+    /// <summary>令牌（JWT）载荷中的军团 ID；令牌不是 JWT 或缺少该声明时为 null。</summary>
+    public long? CorporationId => ReadClaim("corporationId");
+
+    private long? ReadClaim(string name)
+    {
+        var parts = Token.Split('.');
+        if (parts.Length != 3) return null;
+        try
+        {
+            var payload = parts[1].Replace('-', '+').Replace('_', '/');
+            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+            using var doc = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(payload));
+            return doc.RootElement.TryGetProperty(name, out var claim) && claim.TryGetInt64(out var id) ? id : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+}
 
 public sealed record AuthResult(bool Success, string? CharacterName, string? Error);
 

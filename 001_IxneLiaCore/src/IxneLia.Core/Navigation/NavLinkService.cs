@@ -13,6 +13,10 @@ namespace IxneLia.Core.Navigation;
 public sealed class NavLinkService : IDisposable
 {
     public const string SourceUrl = "https://almevo.example/assets/js/data.js";
+    /// <summary>设置了 IXNELIA_SERVER 时从该站点拉取清单，否则用军团官网。</summary>
+    private static string FetchUrl => Environment.GetEnvironmentVariable("IXNELIA_SERVER") is { Length: > 0 } server
+        ? server.TrimEnd('/') + "/assets/js/data.js"
+        : SourceUrl;
     private static readonly TimeSpan CacheTtl = TimeSpan.FromHours(6);
 
     private readonly ConfigService _config;
@@ -68,7 +72,7 @@ public sealed class NavLinkService : IDisposable
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, SourceUrl);
+            using var req = new HttpRequestMessage(HttpMethod.Get, FetchUrl);
             req.Headers.UserAgent.ParseAdd("IxneLia/1.0 (+https://almevo.example)");
             using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseContentRead, ct);
             if (!resp.IsSuccessStatusCode) return null;
