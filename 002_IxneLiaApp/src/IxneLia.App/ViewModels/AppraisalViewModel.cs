@@ -263,5 +263,5 @@ public partial class AppraisalViewModel : ObservableObject
         SaveSettings();
         RefreshRows();
     }
-    partial void OnPercentageTextChanged(string value) => RefreshRows();
+    partial void OnPercentageTextChanged(string value) { SaveSettings(); RefreshRows(); }
 }

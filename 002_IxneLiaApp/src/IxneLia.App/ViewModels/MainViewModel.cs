@@ -157,7 +157,7 @@ public partial class MainViewModel : ObservableObject
         IsAuthenticated = session != null;
         AuthStatus = session == null
             ? "未登录"
-            : $"{session.CharacterName} · {(_auth.Mode == AuthMode.OfficialSso ? "官网 SSO" : "本地调试")}";
+            : $"{session.CharacterName} · {(_auth.Mode == AuthMode.AlmevoSso ? "官网 SSO" : "本地调试")}";
         OnPropertyChanged(nameof(LoginButtonText));
 
         if (wasAuthenticated && !IsAuthenticated)
