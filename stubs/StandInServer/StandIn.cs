@@ -2,6 +2,7 @@
 // 军团官网（客户端 SSO、会话校验、登出、assets/js/data.js）与 Janice 估价接口（见 Janice.cs）。
 // 启动参数：--urls http://127.0.0.1:5080 --CharacterName 名字 --CharacterId 角色ID --CorporationId 军团ID
 //          --JaniceKeys key1,key2（接受的 Janice API Key）
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -74,11 +75,13 @@ public static class StandIn
 
     private static string Sign(byte[] key, object payload)
     {
-        var head = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }));
-        var body = Base64Url(JsonSerializer.SerializeToUtf8Bytes(payload));
-        var signature = Base64Url(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(head + "." + body)));
-        return head + "." + body + "." + signature;
+        var head = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }));
+        var body = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(payload));
+        return head + "." + body + "." + SignatureOf(key, head + "." + body);
     }
+
+    private static string SignatureOf(byte[] key, string signedPart) =>
+        Base64Url.EncodeToString(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(signedPart)));
 
     /// <summary>校验 Bearer 令牌的签名、有效期与是否已登出；有效时返回其 jti。</summary>
     private static string? Verify(byte[] key, ConcurrentDictionary<string, byte> revoked, HttpRequest req)
@@ -87,18 +90,14 @@ public static class StandIn
         if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
         var parts = auth[7..].Trim().Split('.');
         if (parts.Length != 3) return null;
-        var expected = Base64Url(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1])));
+        var expected = SignatureOf(key, parts[0] + "." + parts[1]);
         if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expected), Encoding.ASCII.GetBytes(parts[2])))
             return null;
-        var payload = parts[1].Replace('-', '+').Replace('_', '/');
-        using var doc = JsonDocument.Parse(Convert.FromBase64String(payload.PadRight((payload.Length + 3) / 4 * 4, '=')));
+        using var doc = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
         var jti = doc.RootElement.GetProperty("jti").GetString()!;
         var expired = doc.RootElement.GetProperty("exp").GetInt64() <= DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return expired || revoked.ContainsKey(jti) ? null : jti;
     }
-
-    private static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private sealed record TicketRequest(string? Ticket);
 }

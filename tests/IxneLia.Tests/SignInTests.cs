@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text;
 using IxneLia.Core.Auth;
 using IxneLia.Core.Config;
@@ -37,8 +38,7 @@ public class SignInTests
     [Fact]
     public void IdsComeFromTheTokensClaimsOnly()
     {
-        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"characterId\":90000042}"))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var payload = Base64Url.EncodeToString(Encoding.UTF8.GetBytes("{\"characterId\":90000042}"));
         var jwt = new AuthSession("x", "e30." + payload + ".sig", DateTime.UtcNow);
         var opaque = new AuthSession("x", "opaque-token", DateTime.UtcNow);
 

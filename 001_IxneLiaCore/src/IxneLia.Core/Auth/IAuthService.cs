@@ -20,9 +20,7 @@ public sealed record AuthSession(string CharacterName, string Token, DateTime Ex
         if (parts.Length != 3) return null;
         try
         {
-            var payload = parts[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            using var doc = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(payload));
+            using var doc = System.Text.Json.JsonDocument.Parse(System.Buffers.Text.Base64Url.DecodeFromChars(parts[1]));
             return doc.RootElement.TryGetProperty(name, out var claim) && claim.TryGetInt64(out var id) ? id : null;
         }
         catch
