@@ -61,13 +61,13 @@ public class LoginViewModelTests
 
 public class MainViewModelTests
 {
-    private static RemoteAuthService RestoredSession(string token)
+    private static RemoteAuthService RestoredSession(string token, double lifetimeSeconds = 86400)
     {
         var config = Servers.NewConfig();
         var saved = config.Load();
         saved.Auth.CharacterName = Servers.CharacterName;
         saved.Auth.Token = token;
-        saved.Auth.ExpiresAt = DateTime.UtcNow.AddDays(1);
+        saved.Auth.ExpiresAt = DateTime.UtcNow.AddSeconds(lifetimeSeconds);
         return new RemoteAuthService(config, Servers.Base);
     }
 
@@ -100,6 +100,12 @@ public class MainViewModelTests
 
         Assert.True(lost);
         Assert.False(viewModel.IsAuthenticated);
+
+        // 程序运行期间到期的会话：复核时同样失去，而不是继续显示已登录。
+        var expiring = new MainViewModel(RestoredSession("expiring", 0.3));
+        await Task.Delay(400);
+        await expiring.ValidateSessionAsync();
+        Assert.False(expiring.IsAuthenticated);
     }
 }
 

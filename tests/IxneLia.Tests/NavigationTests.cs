@@ -56,6 +56,8 @@ public class NavigationTests
         Assert.Equal(NavigationCatalog.QqGroupNumber, set.Corp[3].Subtitle);
         Assert.Equal("Janice", Assert.Single(set.Tools).Title);
         Assert.True(NavLinkService.Parse("  ").IsEmpty);
+        // 返回的不是清单（官网改版 / 维护页）：解析为空，拉取算失败，旧清单保留。
+        Assert.True(NavLinkService.Parse("<html><body>站点维护中</body></html>").IsEmpty);
     }
 
     [Fact]

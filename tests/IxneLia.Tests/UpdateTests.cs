@@ -47,6 +47,8 @@ public class SettingsViewModelTests
         viewModel.IsCloseExit = true;
 
         Assert.StartsWith("关闭行为保存失败：", viewModel.StatusText);
+        viewModel.AllowPrerelease = false;
+        Assert.StartsWith("预发布开关保存失败：", viewModel.StatusText);
     }
 }
 

@@ -116,6 +116,8 @@ public sealed class NavLinkService : IDisposable
             auth = ParseArray(body, "authLinks");
             tools = ParseArray(body, "toolLinks");
         }
+        // 一条链接都没解析出来（官网改版 / 返回的不是 data.js）：返回空清单，调用方按拉取失败保留旧清单。
+        if (auth.Count == 0 && tools.Count == 0) return set;
 
         var kookMatch = KookRe.Match(js);
         var qqMatch = QqGroupRe.Match(js);

@@ -86,7 +86,7 @@ public static class NavigationCatalog
             new("D-Scan 敌对汇报",      "https://dscan.info/",                                            "dscan.info"),
             new("旗舰导航",             "https://eve.sgfans.org/navigator/jump_path_layout",              "跳跃路径"),
             new("宁静市场",             "https://eve.c3q.cc/market/",                                     "本地市场价"),
-            new("深渊估价 · mutaplasmid", "https://mutaplasmid.space/",                                   "mutaphlasmid.space"),
+            new("深渊估价 · mutaplasmid", "https://mutaplasmid.space/",                                   "mutaplasmid.space"),
             new("深渊估价 · mutamarket",  "https://mutamarket.com/modules",                               "mutamarket.com"),
             new("忠诚点 Starweb",       "https://eve.starweb.cc/lpstore#/",                               "LP 商店查询"),
             new("虫洞查询 VenusV5",     "http://venus.wormholes.club/",                                   "venus.wormholes.club"),

@@ -86,7 +86,12 @@ public sealed class RemoteAuthService : IAuthService, IDisposable
 
     public async Task<bool> ValidateAsync(CancellationToken ct = default)
     {
-        if (_session == null || _session.ExpiresAt <= DateTime.UtcNow) return false;
+        if (_session == null) return false;
+        if (_session.ExpiresAt <= DateTime.UtcNow)
+        {
+            ClearSession();
+            return false;
+        }
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, _serverBase + "/api/client/me");

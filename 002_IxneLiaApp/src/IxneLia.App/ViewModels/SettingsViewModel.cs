@@ -191,7 +191,11 @@ public partial class SettingsViewModel : ObservableObject
             if (cfg.AllowPrerelease != value)
             {
                 cfg.AllowPrerelease = value;
-                _config.Save(cfg);
+                if (!_config.Save(cfg))
+                {
+                    StatusText = "预发布开关保存失败：" + UpdateSourceGuard.Redact(_config.LastSaveError);
+                    return;
+                }
             }
             StatusText = value
                 ? "已切换为预发布通道，下次检查更新即可收到内部测试版。"
