@@ -7,7 +7,7 @@ using IxneLia.Core.Auth;
 namespace IxneLia.App.ViewModels;
 
 /// <summary>
-/// 启动登录门面的视图模型（新鲜 ViewModel）：组织「EVE 登录授权」链路。
+/// 启动登录门面的视图模型：组织「EVE 登录授权」链路。
 /// </summary>
 public partial class LoginViewModel : ObservableObject
 {

@@ -12,7 +12,7 @@ using IxneLia.Core.Navigation;
 namespace IxneLia.App.ViewModels;
 
 /// <summary>
-/// 登录后的主界面视图模型（新鲜 ViewModel）：首页模块卡片墙。
+/// 登录后的主界面视图模型：首页模块卡片墙。
 /// 模块卡片在此作为数据驱动集合，便于「多开管理」「速发板」等新模块后续挂载。
 /// </summary>
 public partial class MainViewModel : ObservableObject

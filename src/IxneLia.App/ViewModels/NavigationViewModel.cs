@@ -13,7 +13,7 @@ using IxneLia.Core.Navigation;
 namespace IxneLia.App.ViewModels;
 
 /// <summary>
-/// 快捷导航的视图模型（新鲜 ViewModel）：登录态身份 + 缓存/内置/官网清单双源。
+/// 快捷导航的视图模型：登录态身份 + 缓存/内置/官网清单双源。
 /// </summary>
 public partial class NavigationViewModel : ObservableObject
 {
